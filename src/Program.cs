@@ -124,21 +124,21 @@ namespace PASpriteConverter
                     }
                     else if (TempWidth < 16)
                     {
-                        while (TempWidth < 8)
+                        while (TempWidth < 16)
                         {
                             TempWidth++;
                         }
                     }
                     else if (TempWidth < 32)
                     {
-                        while (TempWidth < 8)
+                        while (TempWidth < 32)
                         {
                             TempWidth++;
                         }
                     }
                     else if (TempWidth < 64)
                     {
-                        while (TempWidth < 8)
+                        while (TempWidth < 64)
                         {
                             TempWidth++;
                         }
@@ -170,21 +170,21 @@ namespace PASpriteConverter
                     }
                     else if (TempHeight < 16)
                     {
-                        while (TempHeight < 8)
+                        while (TempHeight < 16)
                         {
                             TempHeight++;
                         }
                     }
                     else if (TempHeight < 32)
                     {
-                        while (TempHeight < 8)
+                        while (TempHeight < 32)
                         {
                             TempHeight++;
                         }
                     }
                     else if (TempHeight < 64)
                     {
-                        while (TempHeight < 8)
+                        while (TempHeight < 64)
                         {
                             TempHeight++;
                         }
