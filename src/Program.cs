@@ -257,13 +257,13 @@ namespace PASpriteConverter
 
             // Ecriture du code
             string Texte;
-            FileStream File = new FileStream(Texte = Sprite[NSprites].Name + ".c", FileMode.Create);
+            FileStream File = new FileStream(Sprite[NSprites].Name + ".c", FileMode.Create);
             BinaryWriter Writer = new BinaryWriter(File);
 
             // Write Crypt Infos
             Writer.Write(Encoding.UTF8.GetBytes("//Sprite created using Zorvan's PASpriteConverter\n//This sprite uses " + Palette[Pal].Name + "\n\n"));
 
-            NewArraySize = (int)TempWidth * (int)TempHeight;
+            NewArraySize = TempWidth * TempHeight;
             Texte = "const unsigned char " + Sprite[NSprites].Name + "_Sprite[" + NewArraySize + "] __attribute__ ((aligned (4))) = {\n";
             for (uint k = 0; k < NewArraySize; k++)
             {
@@ -282,13 +282,10 @@ namespace PASpriteConverter
             }
             Writer.Write(Encoding.UTF8.GetBytes(Texte));
 
-            Temp = Encoding.UTF8.GetBytes("\n};\n");
-            Writer.Write(Temp);
+            Writer.Write(Encoding.UTF8.GetBytes("\n};\n"));
             Writer.Close();
 
-            string Temp2;
-            Temp2 = Sprite[NSprites].Name + " : " + W + "x" + H + ", Palette : " + Palette[Pal].Name;
-            Console.WriteLine(Temp2);
+            Console.WriteLine(Sprite[NSprites].Name + " : " + W + "x" + H + ", Palette : " + Palette[Pal].Name);
 
             NSprites++;
         }
@@ -299,7 +296,7 @@ namespace PASpriteConverter
             string Texte;
             for (uint j = 0; j < NPalettes; j++)
             {
-                FileStream File = new FileStream(Texte = Palette[j].Name + ".pal.c", FileMode.Create);
+                FileStream File = new FileStream(Palette[j].Name + ".pal.c", FileMode.Create);
                 BinaryWriter Writer = new BinaryWriter(File);
 
                 // Write Crypt Infos
@@ -314,8 +311,7 @@ namespace PASpriteConverter
                 }
                 Writer.Write(Encoding.UTF8.GetBytes(Texte));
 
-                byte[] Temp = Encoding.UTF8.GetBytes("};\n");
-                Writer.Write(Temp);
+                Writer.Write(Encoding.UTF8.GetBytes("};\n"));
                 Writer.Close();
             }
         }
