@@ -75,7 +75,7 @@ namespace PASpriteConverter
 
             if (Splitted[1] == "16colors") { Sprite[NSprites].ColorMode = 0; }
             if (Splitted[1] == "256colors") { Sprite[NSprites].ColorMode = 1; }
-            if ((Splitted[1] == "16bit") || (Splitted[1] == "16bit")) { Sprite[NSprites].ColorMode = 2; }
+            if (Splitted[1] == "16bit") { Sprite[NSprites].ColorMode = 2; }
 
             // Get Palette id
             byte[] Temp = Encoding.UTF8.GetBytes(Splitted[2]);
