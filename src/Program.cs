@@ -91,7 +91,6 @@ namespace PASpriteConverter
 
             W = Spritetemp.Width;
             H = Spritetemp.Height;
-            i = 0; j = 0;
             ushort Color;
             int id = 0;
             int NewArraySize;
@@ -196,10 +195,8 @@ namespace PASpriteConverter
 			Sprite[NSprites].Pixels = new byte[TempWidth * TempHeight];
 
 			// Code assez "heavy" pour toutes les palettes possibles, mais bon..
-			j = 0;
             for (j = 0; j < H; j++)
             {
-                i = 0;
                 for (i = 0; i < W; i++)
                 {
                     Color = (ushort)PA_RGB8(Spritetemp.GetPixel(i, j).R, Spritetemp.GetPixel(i, j).G, Spritetemp.GetPixel(i, j).B);
@@ -225,13 +222,9 @@ namespace PASpriteConverter
                 }
             }
 
-            id = 0;
-
             // Mise en page du tableau pour gerer les ecrans de 8*8
-            j = 0;
             for (j = 0; j < TempHeight; j += 8)
             {
-                i = 0;
                 for (i = 0; i < TempWidth; i += 8)
                 {
                     for (int k = 0; k < 8; k++)
@@ -368,12 +361,9 @@ namespace PASpriteConverter
 
             // Get all sprite names
             Console.WriteLine("\n\nSprites : ");
-            uint Loop = 0;
             while ((LineTemp = ini.ReadLine()) != null)
             {
                 GetSpriteInfos();
-
-                Loop++;
             }
 
             WritePalettes();
